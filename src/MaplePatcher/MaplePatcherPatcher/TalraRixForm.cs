@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -23,8 +24,8 @@ namespace MaplePatcherPatcher
         private string clientPath = string.Empty;
         private readonly string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client_path.txt");
 
-        private const string ManifestURL = "https://patch-server.example/patch/manifest.json";
-        private const string PatchBaseUrl = "https://patch-server.example/patch/files/";
+        private static readonly string ManifestURL = ConfigurationManager.AppSettings["ManifestURL"] ?? "https://patch-server.example/patch/manifest.json";
+        private static readonly string PatchBaseUrl = ConfigurationManager.AppSettings["PatchBaseUrl"] ?? "https://patch-server.example/patch/files/";
         
         private const string GameExeName = "AlroNo.exe";
         private const string GameProcessName = "AlroNo";
@@ -196,7 +197,7 @@ namespace MaplePatcherPatcher
                 {
                     current++;
 
-                    var relativePath = file.path.Replace("/", "\\").TrimStart('\\');
+                    var relativePath = file.path.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
 
                     if (relativePath.Contains(".."))
                     {
