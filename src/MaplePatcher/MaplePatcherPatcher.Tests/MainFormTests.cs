@@ -72,10 +72,15 @@ namespace MaplePatcherPatcher.Tests
 
             using (var form = ShowForm())
             {
+                // The second click lands while the first patch runs, and starts no second one.
+                Click(form, "Patch");
                 Assert.Equal("Done", ClickPatch(form));
                 Assert.Equal("Patch complete.", Status(form).Text);
                 Assert.Equal(100, form.Controls.OfType<ProgressBar>().Single().Value);
+                Assert.True(form.Controls.OfType<Button>().Single(b => b.Text == "Patch").Enabled);
             }
+
+            Assert.Equal(1, requested.Count(p => p == "/patch/manifest.json"));
 
             Assert.Equal(current, File.ReadAllBytes(Path.Combine(clientFolder, "current.txt")));
             Assert.Equal(updated, File.ReadAllBytes(Path.Combine(clientFolder, "old.txt")));
@@ -84,7 +89,7 @@ namespace MaplePatcherPatcher.Tests
         }
 
         [Fact]
-        public void PatchFailsOnAnEmptyManifestAnEscapingPathOrAHashMismatch()
+        public void PatchFailsWithoutAClientOrOnAnEmptyManifestAnEscapingPathOrAHashMismatch()
         {
             var cases = new[]
             {
@@ -103,6 +108,16 @@ namespace MaplePatcherPatcher.Tests
                     Assert.Equal("Patch failed.", Status(form).Text);
                 }
             }
+
+            File.Delete(configPath);
+            Serve(new[] { "notice.txt" }, new[] { Encoding.UTF8.GetBytes("served") }, null);
+
+            using (var form = ShowForm())
+            {
+                Assert.Equal("Error", ClickPatch(form));
+            }
+
+            Assert.False(File.Exists("notice.txt"));
         }
 
         private void Serve(string[] paths, byte[][] bodies, string sha256)

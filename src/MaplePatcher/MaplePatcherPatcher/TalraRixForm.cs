@@ -82,7 +82,9 @@ namespace MaplePatcherPatcher
             };
             patchButton.Click += async delegate(object sender, EventArgs e)
             {
+                patchButton.Enabled = false;
                 await PatchAsync();
+                patchButton.Enabled = true;
             };
 
             exitButton = new Button
@@ -171,6 +173,11 @@ namespace MaplePatcherPatcher
         {
             try
             {
+                if (string.IsNullOrEmpty(clientPath))
+                {
+                    throw new Exception("Client folder not found. Please select it.");
+                }
+
                 statusLabel.Text = "Downloading manifest...";
                 progressBar.Value = 5;
 
