@@ -169,7 +169,7 @@ namespace MaplePatcherPatcher
             }
         }
 
-        private async System.Threading.Tasks.Task PatchAsync()
+        private async Task PatchAsync()
         {
             try
             {
