@@ -77,7 +77,7 @@ namespace MaplePatcherPatcher.Tests
                 Assert.Equal("Done", ClickPatch(form));
                 Assert.Equal("Patch complete.", Status(form).Text);
                 Assert.Equal(100, form.Controls.OfType<ProgressBar>().Single().Value);
-                Assert.True(form.Controls.OfType<Button>().Single(b => b.Text == "Patch").Enabled);
+                Assert.True(FindButton(form, "Patch").Enabled);
             }
 
             Assert.Equal(1, requested.Count(p => p == "/patch/manifest.json"));
@@ -209,7 +209,12 @@ namespace MaplePatcherPatcher.Tests
 
         private static void Click(Form form, string text)
         {
-            form.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+            FindButton(form, text).PerformClick();
+        }
+
+        private static Button FindButton(Form form, string text)
+        {
+            return form.Controls.OfType<Button>().Single(b => b.Text == text);
         }
 
         private static Label Status(Form form)
